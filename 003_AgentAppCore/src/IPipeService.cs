@@ -1,0 +1,30 @@
+using AgentApp.Core;
+
+namespace AgentApp.Core
+{
+    public enum BackgroundCommandType
+    {
+        /// <summary>
+        /// Members are numbered from zero in order; inserting or reordering changes the numbers of
+        /// later members.
+        /// </summary>
+        Authenticate = 0,
+        Logout,
+        GetTenantSettings,
+        GetConfiguration,
+        GetStatus,
+        GetBufferedSyslog,
+        SubscribeEvents,
+        UnSubscribeEvents
+    }
+
+    public static class BackgroundIpc
+    {
+        /// <summary>
+        /// PipeName and CommandPipeName hold the same name, so both refer to the same pipe.
+        /// </summary>
+        public const string PipeName = "AgentAppBackgroundCommandPipe"; // เดิม (คงไว้เผื่ออ้างอิง)
+        public const string CommandPipeName = "AgentAppBackgroundCommandPipe";
+        public const string EventPipeName = "AgentAppBackgroundEventPipe";
+    }
+}
