@@ -56,7 +56,7 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
 
     private const int MessageQueueBufferSize = 100;
     private readonly int pingGoogleInterval = 60000;
-    private readonly string ipAddressGoogle = "1.1.1.1";
+    private readonly string ipAddressGoogle = System.Configuration.ConfigurationManager.AppSettings["InternetPingAddress"] ?? "1.1.1.1";
     private readonly string delimiterIpSyslog = "#";
     /// <summary>
     /// One hour, in milliseconds, between heartbeats while a user is logged in.

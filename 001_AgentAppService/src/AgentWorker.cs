@@ -34,16 +34,16 @@ namespace AgentApp.Service
             var currentIdentity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent()?.Name : null;
             logger.LogInformation("Agent service starting (identity: {Identity}); checking for persisted authentication.", currentIdentity ?? "<unknown>");
 
+            // Initialize settings before the persisted authentication is refreshed against the server
+            settingsManager.ReadServerURI();
+            settingsManager.ReadSyslogPort();
+            settingsManager.ReadAgentAppVersionInfo();
+
             // Check if we have persisted authentication
             if (settingsManager.TryRefreshAuthorizationFromStore())
             {
                 logger.LogInformation("Persisted authentication found; resuming background tasks.");
                 
-                // Initialize settings from persisted authentication
-                settingsManager.ReadServerURI();
-                settingsManager.ReadSyslogPort();
-                settingsManager.ReadAgentAppVersionInfo();
-
                 // Get tenant settings
                 var settingsResponse = settingsManager.GetServerTenantSettingsAPI(settingsManager.GetServerAuthorization().access_token);
                 if (settingsResponse.IsSuccessStatusCode)

@@ -43,6 +43,9 @@ namespace AgentApp.Service
             var currentIdentity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent()?.Name : null;
             logger.LogInformation("IPC COMMAND listener starting (identity: {Identity}) on pipe {PipeName}", currentIdentity ?? "<unknown>", "AgentAppBackgroundCommandPipe");
             LogCurrentIdentity("Command pipe listener start");
+            // On Unix a pipe is one socket that closes with its last server instance, resetting a
+            // client that connected meanwhile; an idle second instance keeps it open between passes.
+            using var keepOpen = OperatingSystem.IsWindows() ? null : CreatePipeServerStream("AgentAppBackgroundCommandPipe");
 
             while (!stoppingToken.IsCancellationRequested)
             {
@@ -127,14 +130,14 @@ namespace AgentApp.Service
                                         await writer.WriteLineAsync(JsonConvert.SerializeObject(new StatusResponse(true, null))).ConfigureAwait(false);
                                         await writer.FlushAsync().ConfigureAwait(false);
                                         break;
-                                    case BackgroundCommandType.RequestTenantSettings:
+                                    case BackgroundCommandType.GetTenantSettings:
                                         logger.LogInformation("Received tenant settings request via IPC.");
                                         var tenantSettings = settingsManager.GetTenantSettings();
                                         var tenantResponse = JsonConvert.SerializeObject(new TenantSettingsResponse(tenantSettings, null));
                                         await writer.WriteLineAsync(tenantResponse).ConfigureAwait(false);
                                         await writer.FlushAsync().ConfigureAwait(false);
                                         break;
-                                    case BackgroundCommandType.RequestConfiguration:
+                                    case BackgroundCommandType.GetConfiguration:
                                         logger.LogInformation("Received configuration request via IPC.");
                                         settingsManager.ReadServerURI();
                                         settingsManager.ReadSyslogPort();
@@ -147,7 +150,7 @@ namespace AgentApp.Service
                                         await writer.WriteLineAsync(JsonConvert.SerializeObject(configurationResponse)).ConfigureAwait(false);
                                         await writer.FlushAsync().ConfigureAwait(false); 
                                         break;
-                                    case BackgroundCommandType.RequestStatus:
+                                    case BackgroundCommandType.GetStatus:
                                         logger.LogInformation("Received status request via IPC.");
                                         var info2 = settingsManager.GetAuthInfo();
                                         var tenantSettings2 = settingsManager.GetTenantSettings();
@@ -163,7 +166,7 @@ namespace AgentApp.Service
                                         await writer.WriteLineAsync(JsonConvert.SerializeObject(heartbeatResponse)).ConfigureAwait(false);
                                         await writer.FlushAsync().ConfigureAwait(false);
                                         break;
-                                    case BackgroundCommandType.RequestBufferedSyslog:
+                                    case BackgroundCommandType.GetBufferedSyslog:
                                         logger.LogInformation("Received buffered syslog request via IPC.");
                                         var buffered = syslogBuffer.Snapshot();
                                         await writer.WriteLineAsync(JsonConvert.SerializeObject(new SyslogBufferResponse(buffered, null))).ConfigureAwait(false);
@@ -210,7 +213,7 @@ namespace AgentApp.Service
                 return new NamedPipeServerStream(
                     pipeName,
                     PipeDirection.InOut,
-                    1,
+                    2,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
             }

@@ -46,6 +46,9 @@ namespace AgentApp.Service
                 "AgentAppBackgroundEventPipe"
             );
             LogCurrentIdentity("Event pipe listener start");
+            // On Unix a pipe is one socket that closes with its last server instance, resetting a
+            // client that connected meanwhile; an idle second instance keeps it open between passes.
+            using var keepOpen = OperatingSystem.IsWindows() ? null : CreatePipeServerStream("AgentAppBackgroundEventPipe");
 
             // Each pass serves exactly one client from connect to disconnect. After a pass ends
             // for any reason other than stopping, a new pipe instance is created.
@@ -119,8 +122,8 @@ namespace AgentApp.Service
                         {
                             logger.LogDebug("NamedPipeEventStream: Handling Syslog event");
                             var envelope = new IpcEventEnvelope(
-                                type: "syslog",
-                                syslog: e);
+                                EventType: "syslog",
+                                Syslog: e);
                             await WriteEventAsync(JsonConvert.SerializeObject(envelope)).ConfigureAwait(false);
                         }
                         catch (Exception ex)
@@ -134,8 +137,8 @@ namespace AgentApp.Service
                         try
                         {
                             var envelope = new IpcEventEnvelope(
-                                type: "ping",
-                                ping: e);
+                                EventType: "ping",
+                                Ping: e);
                             await WriteEventAsync(JsonConvert.SerializeObject(envelope)).ConfigureAwait(false);
                         }
                         catch (Exception ex)
@@ -150,8 +153,8 @@ namespace AgentApp.Service
                         {
                             logger.LogDebug("NamedPipeEventStream: Handling Internet Status event: {Status}", e.Message);
                             var envelope = new IpcEventEnvelope(
-                                type: "internet",
-                                internetStatus: e);
+                                EventType: "internet",
+                                Internet: e);
                             await WriteEventAsync(JsonConvert.SerializeObject(envelope)).ConfigureAwait(false);
                         }
                         catch (Exception ex)
@@ -166,8 +169,8 @@ namespace AgentApp.Service
                         {
                             logger.LogDebug("NamedPipeEventStream: Handling Status Message event: {Message}", e.Message);
                             var envelope = new IpcEventEnvelope(
-                                type: "statusMessage",
-                                statusMessage: e);
+                                EventType: "statusMessage",
+                                StatusMessage: e);
                             await WriteEventAsync(JsonConvert.SerializeObject(envelope)).ConfigureAwait(false);
                         }
                         catch (Exception ex)
@@ -182,8 +185,8 @@ namespace AgentApp.Service
                         {
                             logger.LogDebug("NamedPipeEventStream: Handling Tenant Settings Update");
                             var envelope = new IpcEventEnvelope(
-                                type: "tenantSettings",
-                                tenantSettings: e);
+                                EventType: "tenantSettings",
+                                TenantSettings: e);
                             await WriteEventAsync(JsonConvert.SerializeObject(envelope)).ConfigureAwait(false);
                         }
                         catch (Exception ex)
@@ -232,8 +235,8 @@ namespace AgentApp.Service
                     {
                         logger.LogDebug("WriteEventAsync: looping through the SyslogBuffer - ConnectionAlive: {ConnectionAlive}, IsConnected: {IsConnected}", connectionAlive, server.IsConnected);
                         await WriteEventAsync(JsonConvert.SerializeObject(new IpcEventEnvelope(
-                            type: "syslog",
-                            syslog: evt))).ConfigureAwait(false);
+                            EventType: "syslog",
+                            Syslog: evt))).ConfigureAwait(false);
                     }
 
                     // Handlers attach only for a subscribed client. They capture this connection's
@@ -352,13 +355,13 @@ namespace AgentApp.Service
             if (!OperatingSystem.IsWindows())
             {
                 logger.LogInformation("Creating event pipe (non-Windows) {PipeName}", pipeName);
-                // At most one server instance, so only one client can be connected at a time. A
-                // second client can connect only after the current pass ends and a new pipe is
-                // created.
+                // One instance serves and the other only keeps the pipe open, so only one client
+                // is connected at a time. A second client waits until the current pass ends and a
+                // new pipe is created.
                 return new NamedPipeServerStream(
                     pipeName,
                     PipeDirection.InOut,
-                    maxNumberOfServerInstances: 1,
+                    maxNumberOfServerInstances: 2,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
             }

@@ -88,7 +88,7 @@ namespace AgentApp.Service
                     var logFilePath = Path.Combine(logDir, "AgentApp.Service.log");
 
                     // Add simple file logger with rolling files
-                    logging.AddProvider(new SimpleFileLoggerProvider(logFilePath, minLevel, null, SimpleFileLoggerProvider.RollingInterval.Day));
+                    logging.AddProvider(new SimpleFileLoggerProvider(logFilePath, minLevel, null, SimpleFileLoggerProvider.RollingInterval.Daily));
 
                     // Add separate log file specifically for Syslog receiver with Information level
                     var syslogLogFilePath = Path.Combine(logDir, "AgentApp.Service.Syslogs.log");
@@ -101,7 +101,7 @@ namespace AgentApp.Service
                         syslogLogFilePath,
                         LogLevel.Information,
                         categoryMatcher,
-                        SimpleFileLoggerProvider.RollingInterval.Day));
+                        SimpleFileLoggerProvider.RollingInterval.Daily));
 
                     // Write early diagnostic messages to the console
                     var loggerFactory = LoggerFactory.Create(b => b.AddConsole());

@@ -35,7 +35,9 @@ static class Program
 
         // GDI scaling is used instead of per-monitor awareness, so the fixed pixel layouts in
         // forms are scaled as bitmaps by the system rather than re-laid out.
+#if NET
         Application.SetHighDpiMode(HighDpiMode.DpiUnawareGdiScaled);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // These handlers only log; a UI thread exception is then swallowed by the ThreadException
@@ -91,9 +93,9 @@ static class Program
             // File provider -> C:\ProgramData\EvtaRixAgentApp\Logs\AgentApp.UI.log
             logging.AddProvider(new SimpleFileLoggerProvider(
                 path: System.IO.Path.Combine(masterLogFolder, "AgentApp.UI.log"),
-                level: level,
+                minLevel: level,
                 categoryFilter: null,
-                rotation: SimpleFileLoggerProvider.RollingInterval.Daily));
+                rolling: SimpleFileLoggerProvider.RollingInterval.Daily));
         });
     }
 }

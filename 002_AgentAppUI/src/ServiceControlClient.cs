@@ -78,8 +78,8 @@ namespace AgentApp.UI
             // so callers never get null.
             return response ?? new AuthenticateResponse(
                 false,
-                authInfo: null,
-                error: new ErrorResponse { error = "ipc_error", errorMessage = "Authentication IPC failed" });
+                User: null,
+                Error: new ErrorResponse { error = "ipc_error", errorMessage = "Authentication IPC failed" });
         }
 
         public static StatusResponse SendLogout()
@@ -512,7 +512,7 @@ namespace AgentApp.UI
 
             try
             {
-                if (!OperatingSystem.IsWindows())
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
                     logger.LogInformation($"{context}: non-Windows identity");
                     return;

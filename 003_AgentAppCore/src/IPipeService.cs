@@ -18,13 +18,13 @@ namespace AgentApp.Core
         UnSubscribeEvents
     }
 
-    public static class BackgroundIpc
+    public static class IPCConfiguration
     {
         /// <summary>
-        /// PipeName and CommandPipeName hold the same name, so both refer to the same pipe.
+        /// PipeName and BackgroundCommandPipeName hold the same name, so both refer to the same pipe.
         /// </summary>
         public const string PipeName = "AgentAppBackgroundCommandPipe"; // เดิม (คงไว้เผื่ออ้างอิง)
-        public const string CommandPipeName = "AgentAppBackgroundCommandPipe";
-        public const string EventPipeName = "AgentAppBackgroundEventPipe";
+        public const string BackgroundCommandPipeName = "AgentAppBackgroundCommandPipe";
+        public const string BackgroundEventPipeName = "AgentAppBackgroundEventPipe";
     }
 }

@@ -19,7 +19,7 @@ namespace AgentApp.Core
     /// </summary>
     public record SyslogBufferResponse(List<SyslogEventInfo>? Events, ErrorResponse? Error = null);
 
-    // ===== Events (server → UI): ส่งผ่านทาง Event Pipe ที่ BackgroundIpc แล้ว ใช้แค่ชนิด DTO =====
+    // ===== Events (server → UI): ส่งผ่านทาง Event Pipe ที่ IPCConfiguration แล้ว ใช้แค่ชนิด DTO =====
     public record IpcEventEnvelope(
         string EventType, // "Syslog", "Ping", "Internet", "Status", "Settings"
         SyslogEventInfo? Syslog = null,
