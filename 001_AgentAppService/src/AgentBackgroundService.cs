@@ -350,6 +350,8 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
     /// </summary>
     private void ListenForUdpPackets(CancellationToken token)
     {
+        // This thread's own client: after a new login the field already holds the next thread's.
+        var udpClient = this.udpClient;
         // InitializeUdpClient may have failed to bind, which leaves the client null.
         if (udpClient == null)
         {

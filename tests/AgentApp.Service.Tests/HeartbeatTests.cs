@@ -39,6 +39,8 @@ public class HeartbeatTests
     public async Task Heartbeat_WithNewerTenantSettings_ReloadsAndRestartsMonitoring()
     {
         await using var agent = await Agent.StartAsync();
+        // A logout keeps the settings version of the first login, so the next login's first
+        // heartbeat sees the newer one; without it the check waits an hour for the next heartbeat.
         Agent.Login("demo");
         Agent.Command<StatusResponse>("Logout");
         Agent.EditData(data =>

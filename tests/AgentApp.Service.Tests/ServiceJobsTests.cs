@@ -114,6 +114,17 @@ public class ServiceJobsTests
     }
 
     [Fact]
+    public async Task CommandPipe_AnswersCommandsSentBackToBack()
+    {
+        await using var agent = await Agent.StartAsync();
+
+        for (var i = 0; i < 100; i++)
+        {
+            Assert.False(Agent.Command<ServiceStatusResponse>("GetStatus").IsAuthenticated);
+        }
+    }
+
+    [Fact]
     public async Task EventPipe_ReplaysTheBuffer_StreamsLive_AndEndsOnUnsubscribe()
     {
         await using var agent = await Agent.StartAsync();
@@ -172,6 +183,20 @@ public class ServiceJobsTests
 
         Assert.Empty(agent.Service<SyslogBuffer>().Snapshot());
         Assert.Equal(alerts, Agent.Received("alert").Count(a => (string?)a["body"]!["communicationType"] == "SYSLOG_SONIC_FW"));
+    }
+
+    [Fact]
+    public async Task Syslog_AfterLogoutAndANewLogin_StillArrives()
+    {
+        await using var agent = await Agent.StartAsync();
+
+        for (var i = 1; i <= 3; i++)
+        {
+            Agent.Login("demo");
+            Agent.SendSyslog($"<134>id=firewall pri=1 m=24 msg=\"Login {i}\" usr=\"admin\" n={i}");
+            Agent.WaitFor(() => agent.Service<SyslogBuffer>().Snapshot().Count == 1, 5);
+            Agent.Command<StatusResponse>("Logout");
+        }
     }
 
     [Fact]
