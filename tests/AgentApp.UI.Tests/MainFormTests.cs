@@ -51,12 +51,18 @@ public class MainFormTests
     public void MainWindow_ShowsALoginTheServiceAlreadyHolds()
     {
         Assert.True(ServiceControlClient.Authenticate(new LoginRequest { email = "admin@example.com", password = "agent-pass", tenant = "demo" }).Success);
+        RunningService.SendSyslog("<134>id=firewall pri=1 m=24 msg=\"Buffered\" usr=\"admin\" n=1");
+        Ui.WaitFor(() => ServiceControlClient.FetchBufferedSyslog().Count == 1);
 
         using var main = OpenMainForm();
 
         Assert.Equal("Logged in: admin@example.com (demo)", Text(main, "lblUser"));
         Assert.False(Menu(main, "loginMenuItem").Enabled);
         Assert.Equal(2, Ui.Field<ListView>(main, "lvDevices").Items.Count);
+        // The event pipe replays the buffer that the window has already shown.
+        var syslog = Ui.Field<ListView>(main, "lvSyslog");
+        Ui.WaitFor(() => Ui.Field<System.Collections.Generic.List<SyslogEventInfo>>(main, "pendingReplay").Count == 0);
+        Assert.Single(syslog.Items);
         main.Close();
     }
 
