@@ -211,6 +211,9 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
     public Task StopAsync()
     {
         linkedCts?.Cancel();
+        // As in Dispose, closing the client unblocks the listener, so the port is free before the
+        // next start binds it again.
+        udpClient?.Dispose();
         return Task.CompletedTask;
     }
 
