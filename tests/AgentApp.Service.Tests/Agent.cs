@@ -69,7 +69,7 @@ public sealed class Agent : IAsyncDisposable
     /// </summary>
     public static async Task<Agent> StartAsync(bool keepLogin = false)
     {
-        if (!keepLogin)
+        if (!keepLogin && File.Exists(AuthFile))
         {
             File.Delete(AuthFile);
         }
