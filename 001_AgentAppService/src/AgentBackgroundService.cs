@@ -364,8 +364,8 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
 
         logger.LogInformation("UDP listener thread started, waiting for packets");
 
-        // Declared outside the loop, so a value set while handling one packet is still there when
-        // the next packet arrives.
+        // Reset for each packet, so a packet whose id does not parse is not taken for the one
+        // before it.
         int eventId = -1;
         string eventIdStr;
         int packetCount = 0;
@@ -379,6 +379,7 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
                 // This blocks until a packet arrives or socket is closed/disposed
                 var data = udpClient.Receive(ref remoteEndPoint);
                 packetCount++;
+                eventId = -1;
                 // The packet is decoded as ASCII, so bytes above 0x7F become '?'.
                 var message = Encoding.ASCII.GetString(data);
 
@@ -733,7 +734,7 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
 
     private void PingGoogleIP(CancellationToken token)
     {
-        var pingSender = new Ping();
+        using var pingSender = new Ping();
 
         while (!token.IsCancellationRequested)
         {
@@ -798,10 +799,10 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
         var appVersion = setManager.GetAgentAppVersionInfo();
         var serverVersion = setManager.GetServerHeartbeatInfoAgentVersion();
 
-        // Versions are compared as floats, and nothing is published when either value does not
+        // Versions are compared part by part, and nothing is published when either value does not
         // parse.
-        if (float.TryParse(appVersion, out var currentVer) &&
-            float.TryParse(serverVersion, out var serverVer) &&
+        if (Version.TryParse(appVersion, out var currentVer) &&
+            Version.TryParse(serverVersion, out var serverVer) &&
             currentVer < serverVer)
         {
             StatusMessagePublished?.Invoke(this,
@@ -873,9 +874,9 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
     /// </summary>
     private void CheckAccessTokenExpiration()
     {
-        var accessToken = setManager.GetServerAuthorization().access_token;
+        var accessToken = setManager.GetServerAuthorization()?.access_token;
         JwtSecurityTokenHandler handler = new JwtSecurityTokenHandler();
-        JwtSecurityToken? jwtTokenObj = handler.ReadToken(accessToken) as JwtSecurityToken;
+        JwtSecurityToken? jwtTokenObj = handler.CanReadToken(accessToken) ? handler.ReadToken(accessToken) as JwtSecurityToken : null;
         Claim? claim = jwtTokenObj?.Claims.FirstOrDefault(c => c.Type == "exp");
 
         if(claim != null && long.TryParse(claim.Value, out long exp))

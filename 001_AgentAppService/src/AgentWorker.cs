@@ -95,7 +95,7 @@ namespace AgentApp.Service
         public override Task StopAsync(CancellationToken cancellationToken)
         {
             logger.LogInformation("Agent service shutting down.");
-            return Task.CompletedTask;
+            return base.StopAsync(cancellationToken);
         }
     }
 }

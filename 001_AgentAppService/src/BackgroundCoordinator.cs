@@ -42,6 +42,7 @@ namespace AgentApp.Service
                 }
 
                 cts.Cancel();
+                cts.Dispose();
                 cts = null;
                 return backgroundService.StopAsync();
             }

@@ -199,7 +199,7 @@ namespace AgentApp.Service
                     // The client must send SubscribeEvents as its first line. If the client
                     // disconnects first, this returns null, TryParse fails, and the
                     // invalid-command path runs.
-                    var firstLine = await reader.ReadLineAsync().ConfigureAwait(false);
+                    var firstLine = await reader.ReadLineAsync(stoppingToken).ConfigureAwait(false);
                     // Called after the first read, because Windows reports the impersonation user
                     // name only once the client has written data.
                     LogClientIdentity(server, "AgentAppBackgroundEventPipe");

@@ -51,8 +51,8 @@ namespace AgentApp.Service
                         {
                             Directory.CreateDirectory(logDir);
                         }
-                        // Grant Users modify rights on the base folder so UI (running as Users) can create files in log dir
-                        GrantModifyAccessToUsers(baseFolder);
+                        // Grant Users modify rights on the log folder alone so UI (running as Users) can create files in it
+                        GrantModifyAccessToUsers(logDir);
                     }
                     catch (Exception ex)
                     {
@@ -104,7 +104,7 @@ namespace AgentApp.Service
                         SimpleFileLoggerProvider.RollingInterval.Daily));
 
                     // Write early diagnostic messages to the console
-                    var loggerFactory = LoggerFactory.Create(b => b.AddConsole());
+                    using var loggerFactory = LoggerFactory.Create(b => b.AddConsole());
                     var diagLogger = loggerFactory.CreateLogger("Startup");
                     diagLogger.LogInformation("Logging configured with minimum level: {LogLevel}", minLevel);
                     diagLogger.LogInformation("Log directory: {LogDir}", logDir);

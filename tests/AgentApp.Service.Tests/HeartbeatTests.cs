@@ -28,6 +28,14 @@ public class HeartbeatTests
             Assert.False(string.IsNullOrEmpty((string?)info["osName"]));
             Agent.WaitFor(() => Agent.Received("refresh").Count > refreshes);
             Assert.True(Agent.Command<ServiceStatusResponse>("GetStatus").Heartbeat!.Heartbeat.heartbeatIntervalInHour > 0);
+
+            // A refused heartbeat with a stored token that is not a JWT is passed over quietly.
+            agent.Service<SettingsManager>().SetAuthorization(new ServerAuthorization { access_token = "opaque-token" });
+            await agent.Service<BackgroundCoordinator>().StopAsync();
+            await agent.Service<BackgroundCoordinator>().StartAsync(CancellationToken.None);
+            Thread.Sleep(2000);
+            Assert.True(Agent.Command<ServiceStatusResponse>("GetStatus").IsAuthenticated);
+            Assert.Single(events.Events("statusMessage"));
         }
         finally
         {

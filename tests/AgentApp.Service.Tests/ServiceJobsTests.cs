@@ -69,6 +69,14 @@ public class ServiceJobsTests
         var status = Agent.Command<ServiceStatusResponse>("GetStatus");
         Assert.Equal(Agent.Email, status.User!.email);
         Assert.Equal("tenant-demo", status.Settings!.tenantId);
+
+        // Stopping the host ends the resumed monitoring: the gateway is pinged every 5 s.
+        await agent.Host.StopAsync();
+        Thread.Sleep(300);
+        var pings = 0;
+        agent.Service<IAgentBackgroundService>().PingLatencyUpdated += (_, _) => Interlocked.Increment(ref pings);
+        Thread.Sleep(6000);
+        Assert.Equal(0, pings);
     }
 
     [Fact]
