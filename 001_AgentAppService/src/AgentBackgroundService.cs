@@ -6,6 +6,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Security.Claims;
 using System.Text;
@@ -793,6 +794,11 @@ public class AgentBackgroundService : IAgentBackgroundService, IDisposable
         }
     }
 
+    /// <summary>
+    /// Called by the heartbeat thread and, after a wake from sleep, by the power-event thread. One
+    /// call runs at a time, so a newer settings version restarts monitoring only once.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void EvaluateHeartbeatUpdates()
     {
         // Check version

@@ -63,6 +63,7 @@ namespace AgentApp.Service
                         logger.LogInformation("AgentWorker: Retrying tenant settings fetch (attempt {Retry}/3)...", retry);
                         await Task.Delay(TimeSpan.FromSeconds(5 * retry), stoppingToken);
                         
+                        settingsResponse.Dispose();
                         settingsResponse = settingsManager.GetServerTenantSettingsAPI(settingsManager.GetServerAuthorization().access_token);
                         if (settingsResponse.IsSuccessStatusCode)
                         {
@@ -79,6 +80,8 @@ namespace AgentApp.Service
                         logger.LogWarning("AgentWorker: All retries failed. Service will remain idle until UI triggers login.");
                     }
                 }
+
+                settingsResponse.Dispose();
             }
             else
             {

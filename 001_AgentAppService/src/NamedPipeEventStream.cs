@@ -224,9 +224,16 @@ namespace AgentApp.Service
                         continue;
                     }
 
-                    // The buffered entries are replayed before the live handlers attach. The
-                    // client sees the backlog first, and no live event is written in the middle of
-                    // it.
+                    // Handlers attach only for a subscribed client, before the buffer is copied, so
+                    // an event raised during the replay below is written live, possibly amid the
+                    // backlog, and not lost. They capture this connection's server and writer, so
+                    // they must be detached in the finally block below.
+                    backgroundService.SyslogEventReceived += OnSyslogEvent;
+                    backgroundService.PingLatencyUpdated += OnPingLatencyUpdated;
+                    backgroundService.InternetStatusChanged += OnInternetStatusChanged;
+                    backgroundService.StatusMessagePublished += OnStatusMessagePublished;
+                    backgroundService.TenantSettingsUpdated += OnTenantSettingsUpdated;
+
                     var buffered = syslogBuffer.Snapshot();
 
                     logger.LogInformation("Replaying {Count} buffered syslog events to UI", buffered.Count);
@@ -238,14 +245,6 @@ namespace AgentApp.Service
                             EventType: "syslog",
                             Syslog: evt))).ConfigureAwait(false);
                     }
-
-                    // Handlers attach only for a subscribed client. They capture this connection's
-                    // server and writer, so they must be detached in the finally block below.
-                    backgroundService.SyslogEventReceived += OnSyslogEvent;
-                    backgroundService.PingLatencyUpdated += OnPingLatencyUpdated;
-                    backgroundService.InternetStatusChanged += OnInternetStatusChanged;
-                    backgroundService.StatusMessagePublished += OnStatusMessagePublished;
-                    backgroundService.TenantSettingsUpdated += OnTenantSettingsUpdated;
 
                     // One read stays pending across loop passes. A new read is started only after
                     // the previous one completes, because a StreamReader does not allow
